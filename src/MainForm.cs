@@ -112,6 +112,7 @@ namespace XMoni
 
             _monitor = new HardwareMonitor();
             CreateGauges();
+            ApplyColors();
             InitFonts();
             BuildContextMenu();
             InitTray();
@@ -274,7 +275,7 @@ namespace XMoni
                 },
                 FreqSpark = new SparklineRenderer(prefix + " " + Loc.Get("gauge.gpu_freq", "Freq"), "Mhz", 60)
                 {
-                    LineColor = _settings.GetColor("gpu_temp_color"),
+                    LineColor = _settings.GetColor("gpu_freq_color"),
                     FixedMax = 3000f,
                     TitleMultiplier = 1.5f,
                     TitleFont = _gaugeTitleFont,
