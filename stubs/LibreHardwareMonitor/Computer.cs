@@ -67,12 +67,12 @@ namespace LibreHardwareMonitor.Hardware
             string name = File.ReadLines("/proc/cpuinfo").Where(l => l.StartsWith("model name"))
                 .Select(l => l.Substring(l.IndexOf(':') + 1).Trim()).FirstOrDefault();
             var load = new Sensor { Name = "CPU Total", SensorType = SensorType.Load };
-            long[] previous = ReadCpuTimes();
+            long[] previous = null;
             return new Hardware(HardwareType.Cpu, string.IsNullOrEmpty(name) ? "CPU" : name, () =>
             {
                 long[] now = ReadCpuTimes();
-                long total = now[0] - previous[0], idle = now[1] - previous[1];
-                if (total > 0) load.Value = 100f * (total - idle) / total;
+                if (previous != null && now[0] > previous[0])
+                    load.Value = 100f * (1f - (float)(now[1] - previous[1]) / (now[0] - previous[0]));
                 previous = now;
                 return new[] { load };
             });
