@@ -471,6 +471,7 @@ namespace XMoni
         private void ToggleTray()
         {
             TrayEnabled = !TrayEnabled;
+            _settings.TrayEnabled = TrayEnabled; _settings.Save();
         }
 
         private void ReinitLayered()
