@@ -97,7 +97,7 @@ namespace XMoni
             Loc.Load(_settings.Language);
 
             _trayEnabled = _settings.TrayEnabled;
-            _canvasSize = new Size((int)(_settings.WindowW * Program.DpiScale), (int)(_settings.WindowH * Program.DpiScale));
+            _canvasSize = new Size(_settings.WindowW, _settings.WindowH);
             _pinned = _settings.Pinned;
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.Manual;
