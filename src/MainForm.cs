@@ -124,8 +124,7 @@ namespace XMoni
             {
                 if (_layeredBmpHdc != IntPtr.Zero)
                 {
-                    SelectObject(_layeredBmpHdc, _layeredBmpHobj);
-                    DeleteObject(_layeredBmpHobj);
+                    DeleteObject(SelectObject(_layeredBmpHdc, _layeredBmpHobj));
                     DeleteDC(_layeredBmpHdc);
                 }
                 _renderBmp?.Dispose(); _renderBmp = null;
@@ -478,8 +477,7 @@ namespace XMoni
         {
             if (_layeredBmpHdc != IntPtr.Zero)
             {
-                SelectObject(_layeredBmpHdc, _layeredBmpHobj);
-                DeleteObject(_layeredBmpHobj);
+                DeleteObject(SelectObject(_layeredBmpHdc, _layeredBmpHobj));
                 DeleteDC(_layeredBmpHdc);
             }
             InitLayered();
