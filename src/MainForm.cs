@@ -357,9 +357,9 @@ namespace XMoni
                     {
                         _monitor?.Stop();
                         if (_trayIcon != null) { _trayIcon.Visible = false; _trayIcon.Dispose(); _trayIcon = null; }
-                        System.Windows.Forms.Application.DoEvents();
+                        Application.DoEvents();
                         Program.ReleaseMutexForRestart();
-                        Process.Start(System.Windows.Forms.Application.ExecutablePath);
+                        Process.Start(Application.ExecutablePath);
                         Environment.Exit(0);
                     }
                     ApplyColors();
@@ -370,26 +370,26 @@ namespace XMoni
             _contextMenu.Items.Add(miSettings);
 
             var miRes = new ToolStripMenuItem(Loc.Get("context.resolution", "分辨率预设"));
-            AddRes(miRes, Loc.Get("context.mini", "Mini (600×600)"), 600, 600);
-            AddRes(miRes, Loc.Get("context.small", "小 (800×800)"), 800, 800);
-            AddRes(miRes, Loc.Get("context.medium", "中 (1000×1000)"), 1000, 1000);
-            AddRes(miRes, Loc.Get("context.large", "大 (1200×1200)"), 1200, 1200);
+            AddResolutionItem(miRes, Loc.Get("context.mini", "Mini (600×600)"), 600, 600);
+            AddResolutionItem(miRes, Loc.Get("context.small", "小 (800×800)"), 800, 800);
+            AddResolutionItem(miRes, Loc.Get("context.medium", "中 (1000×1000)"), 1000, 1000);
+            AddResolutionItem(miRes, Loc.Get("context.large", "大 (1200×1200)"), 1200, 1200);
             _contextMenu.Items.Add(miRes);
 
             var miRefresh = new ToolStripMenuItem(Loc.Get("context.refresh", "刷新频率预设"));
-            AddRef(miRefresh, Loc.Get("context.refresh_50", "50ms (最快)"), 50);
-            AddRef(miRefresh, Loc.Get("context.refresh_100", "100ms (默认)"), 100);
-            AddRef(miRefresh, Loc.Get("context.refresh_300", "300ms"), 300);
-            AddRef(miRefresh, Loc.Get("context.refresh_600", "600ms"), 600);
-            AddRef(miRefresh, Loc.Get("context.refresh_1000", "1000ms (最慢)"), 1000);
+            AddRefreshItem(miRefresh, Loc.Get("context.refresh_50", "50ms (最快)"), 50);
+            AddRefreshItem(miRefresh, Loc.Get("context.refresh_100", "100ms (默认)"), 100);
+            AddRefreshItem(miRefresh, Loc.Get("context.refresh_300", "300ms"), 300);
+            AddRefreshItem(miRefresh, Loc.Get("context.refresh_600", "600ms"), 600);
+            AddRefreshItem(miRefresh, Loc.Get("context.refresh_1000", "1000ms (最慢)"), 1000);
             _contextMenu.Items.Add(miRefresh);
 
             var miOpacity = new ToolStripMenuItem(Loc.Get("context.opacity", "透明度预设"));
-            AddOp(miOpacity, Loc.Get("context.opacity_100", "100% (全透明背景)"), 100);
-            AddOp(miOpacity, Loc.Get("context.opacity_75", "75%"), 75);
-            AddOp(miOpacity, Loc.Get("context.opacity_50", "50% (半透明)"), 50);
-            AddOp(miOpacity, Loc.Get("context.opacity_25", "25%"), 25);
-            AddOp(miOpacity, Loc.Get("context.opacity_0", "0% (不透明背景)"), 0);
+            AddOpacityItem(miOpacity, Loc.Get("context.opacity_100", "100% (全透明背景)"), 100);
+            AddOpacityItem(miOpacity, Loc.Get("context.opacity_75", "75%"), 75);
+            AddOpacityItem(miOpacity, Loc.Get("context.opacity_50", "50% (半透明)"), 50);
+            AddOpacityItem(miOpacity, Loc.Get("context.opacity_25", "25%"), 25);
+            AddOpacityItem(miOpacity, Loc.Get("context.opacity_0", "0% (不透明背景)"), 0);
             _contextMenu.Items.Add(miOpacity);
 
             _contextMenu.Items.Add(new ToolStripSeparator());
@@ -426,29 +426,29 @@ namespace XMoni
             ContextMenuStrip = _contextMenu;
         }
 
-        private void AddRes(ToolStripMenuItem p, string l, int w, int h)
+        private void AddResolutionItem(ToolStripMenuItem parent, string label, int w, int h)
         {
-            var m = new ToolStripMenuItem(l);
-            m.Click += (_, _) =>
+            var item = new ToolStripMenuItem(label);
+            item.Click += (_, _) =>
             {
                 Size = new Size(w, h); _canvasSize = new Size(w, h);
                 _settings.WindowW = w; _settings.WindowH = h; _settings.Save();
                 ReinitLayered();
             };
-            p.DropDownItems.Add(m);
+            parent.DropDownItems.Add(item);
         }
-        private void AddOp(ToolStripMenuItem p, string l, int v)
+        private void AddOpacityItem(ToolStripMenuItem parent, string label, int v)
         {
-            var m = new ToolStripMenuItem(l);
-            m.Click += (_, _) => { _settings.OpacityPercent = v; _settings.Save(); };
-            p.DropDownItems.Add(m);
+            var item = new ToolStripMenuItem(label);
+            item.Click += (_, _) => { _settings.OpacityPercent = v; _settings.Save(); };
+            parent.DropDownItems.Add(item);
         }
 
-        private void AddRef(ToolStripMenuItem p, string l, int ms)
+        private void AddRefreshItem(ToolStripMenuItem parent, string label, int ms)
         {
-            var m = new ToolStripMenuItem(l);
-            m.Click += (_, _) => { _settings.RefreshIntervalMs = ms; _renderTimer.Interval = ms; _settings.Save(); };
-            p.DropDownItems.Add(m);
+            var item = new ToolStripMenuItem(label);
+            item.Click += (_, _) => { _settings.RefreshIntervalMs = ms; _renderTimer.Interval = ms; _settings.Save(); };
+            parent.DropDownItems.Add(item);
         }
 
         private void InitTray()
@@ -549,7 +549,7 @@ namespace XMoni
                     new RectangleF(0, 0, _canvasSize.Width, DpiS(TitleBarH)), tf);
             }
 
-            _pinRect = new Rectangle((int)DpiS(6), (int)DpiS(2), (int)DpiS(26), (int)DpiS(26));
+            _pinRect = new Rectangle((int)DpiS(6), (int)DpiS(2), (int)DpiS(PinBtnSize), (int)DpiS(PinBtnSize));
             using (var pb = new SolidBrush(_pinned
                 ? (_pinHovered ? Color.FromArgb(120, 220, 80, 80) : Color.FromArgb(60, 200, 60, 60))
                 : (_pinHovered ? Color.FromArgb(80, 200, 200, 200) : Color.FromArgb(30, 150, 150, 150))))
@@ -601,9 +601,9 @@ namespace XMoni
             _memSpark.CustomValueText = memTotalGB > 0 ? $"{memUsedGB:F1}/{memTotalGB:F0} GB" : "-- GB";
             _memSpark.PowerText = memTotalGB > 0 ? $"{memPct:F0}%" : null;
             _netUpGauge.Unit = netUp >= 1f ? "MB/s" : "KB/s";
-            _netUpGauge.SetFormattedValue(netUp, FmtNetSpd(netUp));
+            _netUpGauge.SetFormattedValue(netUp, FormatNetSpeed(netUp));
             _netDownGauge.Unit = netDown >= 1f ? "MB/s" : "KB/s";
-            _netDownGauge.SetFormattedValue(netDown, FmtNetSpd(netDown));
+            _netDownGauge.SetFormattedValue(netDown, FormatNetSpeed(netDown));
 
             var gpus = _monitor.GetGpuInfos();
             for (int i = 0; i < _gpuRows.Count && i < gpus.Count; i++)
@@ -636,7 +636,7 @@ namespace XMoni
             int sepW = Math.Max((int)DpiS(2), _canvasSize.Width * 2 / 600);
             int mrgX = (int)DpiS(10);
             int width = _canvasSize.Width - mrgX * 2;
-            int curY = (int)DpiS(30) + sepW;
+            int curY = (int)DpiS(TitleBarH) + sepW;
             {
                 string cpuName = _monitor.GetCpuName();
                 if (!string.IsNullOrEmpty(cpuName)) cpuName = ShortCpuName(cpuName);
@@ -672,15 +672,15 @@ namespace XMoni
                 int gx = mrgX;
                 int gw = (width - (int)DpiS(16)) / ColsR1;
 
-                DG(g, _cpuLoadGauge, gx, curY, gw, cpuLoadRowH);
+                DrawGauge(g, _cpuLoadGauge, gx, curY, gw, cpuLoadRowH);
                 gx += gw + ColGap;
-                DS(g, _cpuFreqSpark, gx, curY, gw, cpuLoadRowH);
+                DrawSparkline(g, _cpuFreqSpark, gx, curY, gw, cpuLoadRowH);
                 gx += gw + ColGap;
-                DS(g, _memSpark, gx, curY, gw, cpuLoadRowH);
+                DrawSparkline(g, _memSpark, gx, curY, gw, cpuLoadRowH);
                 gx += gw + ColGap;
-                DG(g, _netUpGauge, gx, curY, gw, cpuLoadRowH);
+                DrawGauge(g, _netUpGauge, gx, curY, gw, cpuLoadRowH);
                 gx += gw + ColGap;
-                DG(g, _netDownGauge, gx, curY, gw, cpuLoadRowH);
+                DrawGauge(g, _netDownGauge, gx, curY, gw, cpuLoadRowH);
                 curY += cpuLoadRowH - sepW;
 
                 int gpuRowH = cpuLoadRowH;
@@ -712,26 +712,26 @@ namespace XMoni
                     gx = mrgX;
                     gw = (width - 16) / ColsR1;
 
-                    DG(g, row.LoadGauge, gx, curY, gw, gpuRowH);
+                    DrawGauge(g, row.LoadGauge, gx, curY, gw, gpuRowH);
                     gx += gw + ColGap;
-                    DS(g, row.FreqSpark, gx, curY, gw, gpuRowH);
+                    DrawSparkline(g, row.FreqSpark, gx, curY, gw, gpuRowH);
                     gx += gw + ColGap;
                     if (isNvidia)
                     {
                         int halfRowH = (gpuRowH - 2) / 2;
-                        DS(g, row.CudaSpark, gx, curY, gw, halfRowH);
-                        DS(g, row.VramSpark, gx, curY + halfRowH + 2, gw, halfRowH);
+                        DrawSparkline(g, row.CudaSpark, gx, curY, gw, halfRowH);
+                        DrawSparkline(g, row.VramSpark, gx, curY + halfRowH + 2, gw, halfRowH);
                     }
                     else
                     {
-                        DS(g, row.VramSpark, gx, curY, gw, gpuRowH);
+                        DrawSparkline(g, row.VramSpark, gx, curY, gw, gpuRowH);
                     }
                     gx += gw + ColGap;
                     if (showTemp)
                     {
-                        DG(g, row.TempGauge, gx, curY, gw, gpuRowH);
+                        DrawGauge(g, row.TempGauge, gx, curY, gw, gpuRowH);
                         gx += gw + ColGap;
-                        DG(g, row.VramTempGauge, gx, curY, gw, gpuRowH);
+                        DrawGauge(g, row.VramTempGauge, gx, curY, gw, gpuRowH);
                     }
 
                     curY += gpuRowH + sepW;
@@ -764,18 +764,18 @@ namespace XMoni
         protected override void OnPaint(PaintEventArgs e)
         { if (_useLayered) return; try { Render(e.Graphics); } catch { } }
 
-        private static void DG(Graphics g, GaugeRenderer r, int x, int y, int w, int h) =>
+        private static void DrawGauge(Graphics g, GaugeRenderer r, int x, int y, int w, int h) =>
             r.Draw(g, new Rectangle(x, y, w, h));
-        private static void DS(Graphics g, SparklineRenderer r, int x, int y, int w, int h) =>
+        private static void DrawSparkline(Graphics g, SparklineRenderer r, int x, int y, int w, int h) =>
             r.Draw(g, new Rectangle(x, y, w, h));
 
-        private static string FmtNetSpd(float v)
+        private static string FormatNetSpeed(float v)
         {
             // MB 以上显示 MB/s，不足 1 MB 显示 KB/s（1 位小数）
             if (v >= 1f) return v.ToString("F2");
             return (v * 1024f).ToString("F1");
         }
-        private static string FmtSpd(float v)
+        private static string FormatSpeed(float v)
         {
             if (v < 1f) return v.ToString("F3");
             if (v < 10f) return v.ToString("F3");
