@@ -26,7 +26,7 @@ namespace XMoni
         public class GpuInfo
         {
             public string Name = "";
-            public LibreHardwareMonitor.Hardware.HardwareType Type;
+            public HardwareType Type;
             public float Load = -1f;
             public float Temp = -1f;
             public float Freq = -1f;
@@ -69,7 +69,7 @@ namespace XMoni
             public string HealthStatus = "";
             public float ReadMBps;
             public float WriteMBps;
-            public float? temp;
+            public float? Temp;
             public struct DriveInfo { public string Letter; public float UsedGB; public float TotalGB; }
             public List<DriveInfo> Drives = new List<DriveInfo>();
         }
@@ -99,17 +99,17 @@ namespace XMoni
         public int GetGpuCount() { return _gpus != null ? _gpus.Count : 0; }
 
         private GpuInfo PrimaryGpu => _gpus != null && _gpus.Count > 0 ? _gpus[0] : null;
-        public float? GetGpuLoad() { var p = PrimaryGpu; return p != null && p.Load >= 0 ? PrimaryGpu.Load : (float?)null; }
-        public float? GetGpuTemp() { var p = PrimaryGpu; return p != null && p.Temp > 0 && p.Temp < 120 ? PrimaryGpu.Temp : (float?)null; }
-        public float? GetGpuHotSpot() { var p = PrimaryGpu; return p != null && p.HotSpot >= 0 ? PrimaryGpu.HotSpot : (float?)null; }
-        public float? GetGpuMemJunction() { var p = PrimaryGpu; return p != null && p.MemJunc > 0 && p.MemJunc < 120 ? PrimaryGpu.MemJunc : (float?)null; }
-        public float? GetGpuFreq() { var p = PrimaryGpu; return p != null && p.Freq >= 0 ? PrimaryGpu.Freq : (float?)null; }
-        public float? GetGpuPower() { var p = PrimaryGpu; return p != null && p.Power >= 0 ? PrimaryGpu.Power : (float?)null; }
-        public float? GetGpuCudaLoad() { var p = PrimaryGpu; return p != null && p.CudaLoad >= 0 ? PrimaryGpu.CudaLoad : (float?)null; }
+        public float? GetGpuLoad() { var p = PrimaryGpu; return p != null && p.Load >= 0 ? p.Load : (float?)null; }
+        public float? GetGpuTemp() { var p = PrimaryGpu; return p != null && p.Temp > 0 && p.Temp < 120 ? p.Temp : (float?)null; }
+        public float? GetGpuHotSpot() { var p = PrimaryGpu; return p != null && p.HotSpot >= 0 ? p.HotSpot : (float?)null; }
+        public float? GetGpuMemJunction() { var p = PrimaryGpu; return p != null && p.MemJunc > 0 && p.MemJunc < 120 ? p.MemJunc : (float?)null; }
+        public float? GetGpuFreq() { var p = PrimaryGpu; return p != null && p.Freq >= 0 ? p.Freq : (float?)null; }
+        public float? GetGpuPower() { var p = PrimaryGpu; return p != null && p.Power >= 0 ? p.Power : (float?)null; }
+        public float? GetGpuCudaLoad() { var p = PrimaryGpu; return p != null && p.CudaLoad >= 0 ? p.CudaLoad : (float?)null; }
         public bool HasCuda() { return PrimaryGpu != null ? PrimaryGpu.HasCuda : false; }
-        public float? GetGpuVramLoad() { var p = PrimaryGpu; return p != null && p.VramLoad >= 0 ? PrimaryGpu.VramLoad : (float?)null; }
-        public float? GetGpuVramUsed() { var p = PrimaryGpu; return p != null && p.VramUsed >= 0 ? PrimaryGpu.VramUsed : (float?)null; }
-        public float? GetGpuVramTotal() { var p = PrimaryGpu; return p != null && p.VramTotal >= 0 ? PrimaryGpu.VramTotal : (float?)null; }
+        public float? GetGpuVramLoad() { var p = PrimaryGpu; return p != null && p.VramLoad >= 0 ? p.VramLoad : (float?)null; }
+        public float? GetGpuVramUsed() { var p = PrimaryGpu; return p != null && p.VramUsed >= 0 ? p.VramUsed : (float?)null; }
+        public float? GetGpuVramTotal() { var p = PrimaryGpu; return p != null && p.VramTotal >= 0 ? p.VramTotal : (float?)null; }
         public float GetRamUsagePct() { return _ramUsagePct >= 0 ? _ramUsagePct : 0f; }
         public float GetRamUsedGB() { return _ramUsedGB >= 0 ? _ramUsedGB : 0f; }
         public float GetRamTotalGB() { return _ramTotalGB >= 0 ? _ramTotalGB : 0f; }
@@ -347,13 +347,12 @@ namespace XMoni
                 {
                     if (s.Value.HasValue)
                     {
-                        string valStr = s.Value.Value.ToString("F1");
-                        _sensorLog.AppendLine($"    {s.SensorType,-10} {s.Name,-25} = {valStr}");
+                        _sensorLog.AppendLine($"    {s.SensorType,-10} {s.Name,-25} = {s.Value.Value:F1}");
                         count++;
                     }
                 }
                 if (count == 0)
-                    _sensorLog.AppendLine($"    (no live sensor values)");
+                    _sensorLog.AppendLine("    (no live sensor values)");
             }
         }
 
@@ -540,8 +539,7 @@ namespace XMoni
                 }
 
                 // Determine primary load
-                float mathLoad = Math.Max(gpu.Load, gpu.CudaLoad);
-                gpu.Load = Math.Max(0, Math.Min(100, mathLoad));
+                gpu.Load = Math.Max(0, Math.Min(100, Math.Max(gpu.Load, gpu.CudaLoad)));
                 if (gpu.CudaLoad < 0 && gpu.Load >= 0 && gpu.Name.IndexOf("NVIDIA", StringComparison.OrdinalIgnoreCase) >= 0)
                 { gpu.CudaLoad = gpu.Load; gpu.HasCuda = true; }
                 gpu.CudaLoad = Math.Max(0, Math.Min(100, gpu.CudaLoad));
@@ -598,7 +596,7 @@ namespace XMoni
                         if (objs.MoveNext())
                         {
                             var o = (ManagementObject)objs.Current;
-                            _ramTotalGB = (float)Convert.ToUInt64(o["TotalVisibleMemorySize"]) / 1048576f;
+                            _ramTotalGB = Convert.ToUInt64(o["TotalVisibleMemorySize"]) / 1048576f;
                         }
                 }
 
