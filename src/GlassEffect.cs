@@ -37,7 +37,7 @@ namespace XMoni
             _cache.Clear();
         }
 
-        private static byte Q(float v)
+        private static byte ClampToByte(float v)
         {
             int q = (int)Math.Round(v);
             return (byte)(q < 0 ? 0 : q > 255 ? 255 : q);
@@ -83,10 +83,10 @@ namespace XMoni
                 {
                     float dn = Bayer[y & 7, x & 7] / 64f - 0.5f;
                     int o = row + x * 4;
-                    px[o] = Q(B + dn);
-                    px[o + 1] = Q(G + dn);
-                    px[o + 2] = Q(R + dn);
-                    px[o + 3] = Q(a + dn);
+                    px[o] = ClampToByte(B + dn);
+                    px[o + 1] = ClampToByte(G + dn);
+                    px[o + 2] = ClampToByte(R + dn);
+                    px[o + 3] = ClampToByte(a + dn);
                 }
             }
             return ToBitmap(px, w, h);
@@ -108,10 +108,10 @@ namespace XMoni
                     float a = alpha * (1.1f - 0.22f * f);
                     float dn = Bayer[y & 7, x & 7] / 64f - 0.5f;
                     int o = row + x * 4;
-                    px[o] = Q(tint.B * shade + dn);
-                    px[o + 1] = Q(tint.G * shade + dn);
-                    px[o + 2] = Q(tint.R * shade + dn);
-                    px[o + 3] = Q(a + dn);
+                    px[o] = ClampToByte(tint.B * shade + dn);
+                    px[o + 1] = ClampToByte(tint.G * shade + dn);
+                    px[o + 2] = ClampToByte(tint.R * shade + dn);
+                    px[o + 3] = ClampToByte(a + dn);
                 }
             }
             return ToBitmap(px, n, n);
@@ -186,15 +186,15 @@ namespace XMoni
                 if (rim)
                 {
                     RectangleF rf = new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1f, r.Height - 1f);
-                    using (GraphicsPath rim2 = RoundedPath(rf, Math.Max(0f, radius - 0.5f)))
+                    using (GraphicsPath rimPath = RoundedPath(rf, Math.Max(0f, radius - 0.5f)))
                     using (LinearGradientBrush rb = new LinearGradientBrush(
                         new Rectangle(r.X, r.Y, Math.Max(1, r.Width), Math.Max(1, r.Height)),
                         Color.FromArgb(128, 255, 255, 255),
                         Color.FromArgb(36, 255, 255, 255),
                         LinearGradientMode.Vertical))
-                    using (Pen rim3 = new Pen(rb, 1f))
+                    using (Pen rimPen = new Pen(rb, 1f))
                     {
-                        g.DrawPath(rim3, rim2);
+                        g.DrawPath(rimPen, rimPath);
                     }
                 }
             }
@@ -225,9 +225,9 @@ namespace XMoni
                 if (rim)
                 {
                     RectangleF rf = new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1f, r.Height - 1f);
-                    using (Pen rim2 = new Pen(Color.FromArgb(64, 255, 255, 255), 1f))
+                    using (Pen rimPen = new Pen(Color.FromArgb(64, 255, 255, 255), 1f))
                     {
-                        g.DrawEllipse(rim2, rf);
+                        g.DrawEllipse(rimPen, rf);
                     }
                 }
             }
