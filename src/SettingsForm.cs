@@ -181,11 +181,11 @@ namespace XMoni
                 {
                     int col = (i % 2) * 2;
                     int row = i / 2;
-                    string k = keys[i];
-                    // 查找 n
-                    string n = "";
+                    string key = keys[i];
+                    // 查找显示名称
+                    string name = "";
                     for (int f = 0; f < ColorItems.Length; f++)
-                        if (ColorItems[f].key == k) { n = ColorItems[f].name; break; }
+                        if (ColorItems[f].key == key) { name = ColorItems[f].name; break; }
 
                     var btn = new Button
                     {
@@ -193,16 +193,16 @@ namespace XMoni
                         Margin = new Padding(2, 3, 4, 3)
                     };
                     btn.FlatAppearance.BorderSize = 1;
-                    UpdateColorButton(btn, Settings.GetColor(k));
+                    UpdateColorButton(btn, Settings.GetColor(key));
                     btn.Click += ColorButton_Click;
-                    _colorKeys[btnIdx] = k;
+                    _colorKeys[btnIdx] = key;
                     _colorBtns[btnIdx] = btn;
                     btnIdx++;
                     grid.Controls.Add(btn, col, row);
 
                     var lbl = new Label
                     {
-                        Text = n, TextAlign = ContentAlignment.MiddleLeft,
+                        Text = name, TextAlign = ContentAlignment.MiddleLeft,
                         AutoSize = false, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
                         Height = 24, Margin = new Padding(0, 3, 6, 3)
                     };
