@@ -49,9 +49,9 @@ namespace XMoni
             }
         }
 
-        private static void OnForceAppClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
+        private static void OnForceAppClosing(object sender, FormClosingEventArgs e)
         {
-            if (sender is System.Windows.Forms.Form form)
+            if (sender is Form form)
                 form.FormClosing -= OnForceAppClosing;
             AppSettings.Load();
             Environment.Exit(0);
