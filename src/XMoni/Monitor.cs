@@ -140,7 +140,7 @@ namespace XMoni
                             Serial = disk["SerialNumber"]?.ToString()?.Trim() ?? "",
                         };
                         diskMap[idx] = d;
-                        if (!_diskLogged) _sensorLog.AppendLine($"[DISK] {idx}: {model}");
+                        if (!_diskLogged) lock (_sensorLog) _sensorLog.AppendLine($"[DISK] {idx}: {model}");
                     }
                 }
                 if (!_diskLogged) _diskLogged = true;
@@ -189,7 +189,7 @@ namespace XMoni
                 foreach (var disk in list)
                     disk.Drives = disk.Drives.OrderBy(x => x.Letter).ToList();
             }
-            catch (Exception ex) { _sensorLog.AppendLine("[DISK] Error: " + ex.Message); }
+            catch (Exception ex) { lock (_sensorLog) _sensorLog.AppendLine("[DISK] Error: " + ex.Message); }
 
             // If fresh read failed or returned empty, use last good snapshot
             if (list.Count == 0 || list.Any(d => string.IsNullOrWhiteSpace(d.Model) || d.Model.IndexOf("UNKNOW", StringComparison.OrdinalIgnoreCase) >= 0))
@@ -204,7 +204,8 @@ namespace XMoni
         public Func<string> GetDebugInfo => () =>
         {
             var sb = new System.Text.StringBuilder();
-            string logText = _sensorLog.ToString();
+            string logText;
+            lock (_sensorLog) logText = _sensorLog.ToString();
             // Keep only the last 12000 chars once the log exceeds 15000
             if (logText.Length > 15000) logText = logText.Substring(logText.Length - 12000);
             sb.Append(logText);
@@ -263,7 +264,7 @@ namespace XMoni
                 _computer.Open();
                 DumpAllSensors();
             }
-            catch (Exception ex) { _sensorLog.AppendLine("[HWM] Computer.Open failed: " + ex.Message); }
+            catch (Exception ex) { lock (_sensorLog) _sensorLog.AppendLine("[HWM] Computer.Open failed: " + ex.Message); }
 
             try
             {
@@ -309,10 +310,10 @@ namespace XMoni
                         {
                             if (hw.HardwareType == HardwareType.Cpu)
                             {
-                                _sensorLog.AppendLine("[CPU] After first update - sensors with values:");
+                                lock (_sensorLog) _sensorLog.AppendLine("[CPU] After first update - sensors with values:");
                                 foreach (var s in hw.Sensors)
                                     if (s.Value.HasValue)
-                                        _sensorLog.AppendLine($"  {s.SensorType,-10} {s.Name,-25} = {s.Value.Value:F1}");
+                                        lock (_sensorLog) _sensorLog.AppendLine($"  {s.SensorType,-10} {s.Name,-25} = {s.Value.Value:F1}");
                             }
                         }
                     }
@@ -338,21 +339,21 @@ namespace XMoni
         // Diagnostic: dump ALL sensors (including names) from every hardware
         private void DumpAllSensors()
         {
-            _sensorLog.AppendLine($"[HWM] HW count={_computer.Hardware.Count}");
+            lock (_sensorLog) _sensorLog.AppendLine($"[HWM] HW count={_computer.Hardware.Count}");
             foreach (var hw in _computer.Hardware)
             {
                 int count = 0;
-                _sensorLog.AppendLine($"  [{hw.HardwareType}] {hw.Name} ({hw.Sensors.Length} sensors)");
+                lock (_sensorLog) _sensorLog.AppendLine($"  [{hw.HardwareType}] {hw.Name} ({hw.Sensors.Length} sensors)");
                 foreach (var s in hw.Sensors)
                 {
                     if (s.Value.HasValue)
                     {
-                        _sensorLog.AppendLine($"    {s.SensorType,-10} {s.Name,-25} = {s.Value.Value:F1}");
+                        lock (_sensorLog) _sensorLog.AppendLine($"    {s.SensorType,-10} {s.Name,-25} = {s.Value.Value:F1}");
                         count++;
                     }
                 }
                 if (count == 0)
-                    _sensorLog.AppendLine("    (no live sensor values)");
+                    lock (_sensorLog) _sensorLog.AppendLine("    (no live sensor values)");
             }
         }
 
@@ -458,12 +459,12 @@ namespace XMoni
                     {
                         _gpuPerfCounter = new PerformanceCounter("GPU Engine", "Utilization Percentage", inst);
                         _gpuPerfCounter.NextValue();
-                        _sensorLog.AppendLine("[GPU] PerfCtr init: " + inst);
+                        lock (_sensorLog) _sensorLog.AppendLine("[GPU] PerfCtr init: " + inst);
                         break;
                     }
                 }
             }
-            catch (Exception ex) { _sensorLog.AppendLine("[GPU] PerfCtr init failed: " + ex.Message); }
+            catch (Exception ex) { lock (_sensorLog) _sensorLog.AppendLine("[GPU] PerfCtr init failed: " + ex.Message); }
         }
 
         private void ReadGpuSensors()
@@ -477,7 +478,7 @@ namespace XMoni
                  && hw.HardwareType != HardwareType.GpuAmd
                  && hw.HardwareType != HardwareType.GpuIntel) continue;
 
-                if (firstRun) _sensorLog.AppendLine($"[GPU] Found: {hw.Name} ({hw.HardwareType})");
+                if (firstRun) lock (_sensorLog) _sensorLog.AppendLine($"[GPU] Found: {hw.Name} ({hw.HardwareType})");
 
                 var gpu = new GpuInfo { Name = hw.Name, Type = hw.HardwareType, Index = idx++ };
                 float loadSrc = -1f;
@@ -489,7 +490,7 @@ namespace XMoni
                     float v = s.Value.Value;
 
                     if (firstRun && (s.SensorType == SensorType.Load || s.SensorType == SensorType.Temperature))
-                        _sensorLog.AppendLine($"  {s.SensorType,-10} {s.Name,-25} = {v:F1}");
+                        lock (_sensorLog) _sensorLog.AppendLine($"  {s.SensorType,-10} {s.Name,-25} = {v:F1}");
 
                     // Load: exact LHM names, match D3D 3D vs GPU Core vs generic
                     if (s.SensorType == SensorType.Load || s.SensorType == SensorType.Level)
@@ -550,7 +551,7 @@ namespace XMoni
                 gpu.VramLoad = Math.Max(0, Math.Min(100, gpu.VramLoad));
 
                 if (firstRun)
-                    _sensorLog.AppendLine($"[GPU]   Load={gpu.Load:F1}% (src={loadSrc:F1}) CUDA={gpu.CudaLoad:F1}% (src={cudaSrc:F1})");
+                    lock (_sensorLog) _sensorLog.AppendLine($"[GPU]   Load={gpu.Load:F1}% (src={loadSrc:F1}) CUDA={gpu.CudaLoad:F1}% (src={cudaSrc:F1})");
 
                 list.Add(gpu);
             }
@@ -577,9 +578,9 @@ namespace XMoni
 
             if (firstRun)
             {
-                _sensorLog.AppendLine($"[GPU] Total: {list.Count}");
+                lock (_sensorLog) _sensorLog.AppendLine($"[GPU] Total: {list.Count}");
                 foreach (var g in list)
-                    _sensorLog.AppendLine($"[GPU]   {g.Name}: Load={g.Load:F1}% CUDA={g.CudaLoad:F1}% Temp={g.Temp:F0} Freq={g.Freq:F0} VRAM={g.VramUsed:F0}/{g.VramTotal:F0}");
+                    lock (_sensorLog) _sensorLog.AppendLine($"[GPU]   {g.Name}: Load={g.Load:F1}% CUDA={g.CudaLoad:F1}% Temp={g.Temp:F0} Freq={g.Freq:F0} VRAM={g.VramUsed:F0}/{g.VramTotal:F0}");
             }
 
             _gpus = list;
@@ -661,7 +662,7 @@ namespace XMoni
                 _netPrevDown = totalDown;
                 _netPrevTime = now;
             }
-            catch (Exception ex) { _sensorLog.AppendLine("[NET] Error: " + ex.Message); }
+            catch (Exception ex) { lock (_sensorLog) _sensorLog.AppendLine("[NET] Error: " + ex.Message); }
         }
     } // end class HardwareMonitor
 } // end namespace XMoni
