@@ -246,6 +246,7 @@ namespace XMoni
             // Don't block WinForms thread — give collect loop a moment, then shutdown
             Thread.Sleep(300);
             _computer?.Close();
+            _ramCounter?.Dispose(); _cpuPerfCounter?.Dispose(); _gpuPerfCounter?.Dispose();
         }
 
         private void CollectLoop()
