@@ -33,7 +33,6 @@ namespace XMoni
         /// <summary>加载指定语言包，失败时回退到中文</summary>
         public static void Load(string lang)
         {
-            CurrentLang = lang;
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             string langDir = Path.Combine(baseDir, "Language");
             string filePath = Path.Combine(langDir, lang + ".json");
@@ -43,11 +42,12 @@ namespace XMoni
                 // 回退到中文
                 filePath = Path.Combine(langDir, "zh.json");
                 if (!File.Exists(filePath)) return; // 连中文都没有，保留现有翻译
-                CurrentLang = "zh";
+                lang = "zh";
             }
 
             string json = File.ReadAllText(filePath, Encoding.UTF8);
             _strings = JsonConvert.DeserializeObject<Dictionary<string, string>>(json) ?? new Dictionary<string, string>();
+            CurrentLang = lang;
         }
 
         /// <summary>获取翻译文本，未找到则返回 key 本身或 fallback</summary>

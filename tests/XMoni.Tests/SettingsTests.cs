@@ -46,6 +46,11 @@ namespace XMoni.Tests
             Assert.Equal("en", Loc.CurrentLang);
             Assert.Equal("Settings", Loc.Get("context.settings", "设置"));
 
+            string zh = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Language", "zh.json");
+            File.Move(zh, zh + ".away");
+            try { Loc.Load("xx"); } finally { File.Move(zh + ".away", zh); }
+            Assert.Equal("en", Loc.CurrentLang);
+
             Loc.Load("xx");
             Assert.Equal("zh", Loc.CurrentLang);
             Assert.Equal("设置", Loc.Get("context.settings"));
