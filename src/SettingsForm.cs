@@ -382,8 +382,6 @@ namespace XMoni
                 _detailFontLabel.Text = "Microsoft YaHei, 7pt";
                 _diskTitleFontLabel.Text = "Microsoft YaHei, 9pt";
                 _diskDriveFontLabel.Text = "Microsoft YaHei, 8pt";
-                Settings.Save();
-                OnApplied?.Invoke(Settings);
             };
             wrap.Controls.Add(btnResetFonts);
 

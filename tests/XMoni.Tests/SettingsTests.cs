@@ -93,6 +93,8 @@ namespace XMoni.Tests
             {
                 dlg.Settings.SetColor("cpu_color", Color.Red);
                 dlg.Settings.TitleFontSize = 20;
+                Ui.Find<TabControl>(dlg, _ => true).SelectedIndex = 1;
+                Click(dlg, "settings.reset_fonts");
                 Click(dlg, "settings.cancel");
             });
 
