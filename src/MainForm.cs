@@ -710,7 +710,7 @@ namespace XMoni
                     curY += hdrH - BottomMargin;
 
                     gx = mrgX;
-                    gw = (width - 16) / ColsR1;
+                    gw = (width - (int)DpiS(16)) / ColsR1;
 
                     DrawGauge(g, row.LoadGauge, gx, curY, gw, gpuRowH);
                     gx += gw + ColGap;
